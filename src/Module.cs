@@ -35,7 +35,7 @@ internal unsafe partial class Module
     [FixedAddressValueType]
     internal static Progress PerAppDomainProgress;
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitend_app_domain;
+    internal static void** __onexitend_app_domain;
     [FixedAddressValueType]
     internal static void* LockHandle;
     [FixedAddressValueType]
@@ -43,7 +43,7 @@ internal unsafe partial class Module
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitbegin_app_domain;
+    internal static void** __onexitbegin_app_domain;
 
     [DllImport("KERNEL32.dll", CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
@@ -57,112 +57,114 @@ internal unsafe partial class Module
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     public static extern void* EncodePointer(void* _Ptr);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [DllImport("atl.dll", CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern CAtlComModule* AtlComModuleConstruct(CAtlComModule* module);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [DllImport("atl.dll", CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void AtlComModuleDestruct(CAtlComModule* module);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [DllImport("atl.dll", CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void AtlComModuleTerm(CAtlComModule* module);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern void _invalid_parameter_noinfo_noreturn();
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int WideCharToMultiByte([In] uint codePage, [In] uint flags, [In] ushort* wideString, [In] int wideLength, [Out] sbyte* multiByteString, [In] int multiByteLength, [In] sbyte* defaultChar, [In, Out] int* usedDefaultChar);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void free(void* memory);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxQueryExceptionSize();
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _CxxThrowException(void* exceptionObject, _s__ThrowInfo* throwInfo);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* malloc(uint size);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void SysFreeString([In] ushort* bstr);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxDetectRethrow(void* exceptionPointers);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __CxxUnregisterExceptionObject(void* exceptionObject, int rethrow);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern uint SysStringByteLen([In] ushort* bstr);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxExceptionFilter(void* exceptionPointers, void* type, [In] int adjectives, [In] void* handler);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern ushort* SysAllocStringByteLen([In] sbyte* source, [In] uint length);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern ushort* SysAllocString([In] ushort* source);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int VariantCopy([In, Out] tagVARIANT* destination, [In] tagVARIANT* source);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void delete(void* memory, uint size);
+    internal static void delete(void* memory, uint size)
+    {
+        delete(memory);
+    }
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void delete(void* memory, nothrow_t* tag);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void delete(void* memory);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _Xlength_error(sbyte* message);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _Xout_of_range(sbyte* message);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _Xbad_alloc();
@@ -171,17 +173,17 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* @new(uint size, nothrow_t* tag);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* @new(uint size);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxRegisterExceptionObject(void* exceptionPointers, void* storage);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* memmove(void* destination, void* source, uint count);
@@ -190,19 +192,30 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     internal static extern void DeleteArray(void* memory, uint size);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void DeleteArray(void* memory);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __std_exception_destroy(__std_exception_data* data);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringConstruct(dl* self);
+    internal static dl* StringConstruct(dl* self)
+    {
+        ushort* buffer = (ushort*)@new(2U);
+        if (null == buffer)
+        {
+            _Xbad_alloc();
+        }
+        *buffer = 0;
+        *(int*)self = (int)buffer;
+        *((int*)self + 1) = 0;
+        *((int*)self + 2) = 0;
+        return self;
+    }
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -212,13 +225,28 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     internal static extern dl* StringConstruct(dl* self, dl* other);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringConstruct(dl* self, [In] ushort* text);
+    internal static dl* StringConstruct(dl* self, [In] ushort* text)
+    {
+        uint length = 0;
+        while (0 != text[length])
+        {
+            length += 1;
+        }
+        StringConstruct(self);
+        StringResize(self, length, 0, dl.BufferStrategy.Exact);
+        memmove(StringGetBuffer(self, 0U), text, length * 2);
+        return self;
+    }
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void StringDestruct(dl* self);
+    internal static void StringDestruct(dl* self)
+    {
+        delete((void*)*((uint*)self));
+        *(int*)self = 0;
+        *((int*)self + 1) = 0;
+        *((int*)self + 2) = 0;
+    }
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -232,18 +260,27 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     internal static extern dl* StringAppend(dl* self, [In] ushort* text);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern ushort* StringCStr(dl* self);
+    internal static ushort* StringCStr(dl* self)
+    {
+        return (ushort*)*((uint*)self);
+    }
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern ushort* StringGetBuffer(dl* self, uint offset);
+    internal static ushort* StringGetBuffer(dl* self, uint offset)
+    {
+        return (ushort*)*((uint*)self) + offset;
+    }
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static extern bool StringLess(dl* left, dl* right);
+    internal static bool StringLess(dl* left, dl* right)
+    {
+        uint leftLength = StringLength(left);
+        uint rightLength = StringLength(right);
+        int result = CompareChars(StringCStr(left), StringCStr(right), leftLength < rightLength ? leftLength : rightLength);
+        return result < 0 || 0 == result && leftLength < rightLength;
+    }
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -261,17 +298,31 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     internal static extern uint StringCapacity(dl* self);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint StringLength(dl* self);
+    internal static uint StringLength(dl* self)
+    {
+        return (uint)(*((int*)self + 1));
+    }
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern dl* StringSubstr(dl* self, [In] dl* result, [In] uint offset, [In] uint count);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint StringFind(dl* self, [In] dl* search, [In] uint offset);
+    internal static uint StringFind(dl* self, [In] dl* search, [In] uint offset)
+    {
+        uint size = StringLength(self);
+        uint count = StringLength(search);
+        // An empty search text matches at offset while offset is not past the end.
+        for (uint position = offset; position <= size && count <= size - position; position += 1)
+        {
+            if (0 == CompareChars(StringGetBuffer(self, position), StringCStr(search), count))
+            {
+                return position;
+            }
+        }
+        return pz;
+    }
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -293,69 +344,125 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     internal static extern dl* StringReserve(dl* self, [In] uint length, [In] uint capacity, dl.BufferStrategy strategy);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringReplace(dl* self, [In] uint offset, [In] uint count, [In] dl* replacement, [In] uint replacementOffset, [In] uint replacementCount);
+    internal static dl* StringReplace(dl* self, [In] uint offset, [In] uint count, [In] dl* replacement, [In] uint replacementOffset, [In] uint replacementCount)
+    {
+        uint size = StringLength(self);
+        uint replacementSize = StringLength(replacement);
+        if (offset > size || replacementOffset > replacementSize)
+        {
+            throw new ArgumentOutOfRangeException(nameof(offset));
+        }
+        // pz, or any count past the end, stops at the end of its string.
+        count = count < size - offset ? count : size - offset;
+        replacementCount = replacementCount < replacementSize - replacementOffset ? replacementCount : replacementSize - replacementOffset;
+        // The text is built in a new buffer, so the replacement may be self.
+        uint newSize = size - count + replacementCount;
+        ushort* buffer = (ushort*)@new((newSize + 1) * 2);
+        if (null == buffer)
+        {
+            _Xbad_alloc();
+        }
+        memmove(buffer, StringCStr(self), offset * 2);
+        memmove(buffer + offset, StringGetBuffer(replacement, replacementOffset), replacementCount * 2);
+        memmove(buffer + offset + replacementCount, StringGetBuffer(self, offset + count), (size - offset - count) * 2);
+        buffer[newSize] = 0;
+        delete((void*)StringCStr(self));
+        *(int*)self = (int)buffer;
+        *((int*)self + 1) = (int)newSize;
+        *((int*)self + 2) = (int)newSize;
+        return self;
+    }
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static extern bool StringIsEmpty(dl* self);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void StringResize(dl* self, [In] uint length, [In] ushort fill, dl.BufferStrategy strategy);
+    internal static void StringResize(dl* self, [In] uint length, [In] ushort fill, dl.BufferStrategy strategy)
+    {
+        uint size = StringLength(self);
+        uint capacity = (uint)(*((int*)self + 2));
+        if (length > capacity)
+        {
+            // Exact takes just the room asked for; Grow at least doubles the capacity.
+            uint newCapacity = length;
+            if (dl.BufferStrategy.Grow == strategy && capacity * 2 > length)
+            {
+                newCapacity = capacity * 2;
+            }
+            ushort* buffer = (ushort*)@new((newCapacity + 1) * 2);
+            if (null == buffer)
+            {
+                _Xbad_alloc();
+            }
+            memmove(buffer, StringCStr(self), (size + 1) * 2);
+            delete((void*)StringCStr(self));
+            *(int*)self = (int)buffer;
+            *((int*)self + 2) = (int)newCapacity;
+        }
+        ushort* chars = StringCStr(self);
+        for (uint i = size; i < length; i += 1)
+        {
+            chars[i] = fill;
+        }
+        chars[length] = 0;
+        *((int*)self + 1) = (int)length;
+    }
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void VariantInit([Out] tagVARIANT* variant);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int SafeArrayGetElement([In, Out] tagSAFEARRAY* array, [In, Out] int* indices, [Out] void* element);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int wcsicmp(ushort* left, ushort* right);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int* _errno();
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* __RTDynamicCast(void* obj, int vfDelta, void* sourceType, void* targetType, int isReference);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int MultiByteToWideChar([In] uint codePage, [In] uint flags, [In] sbyte* multiByteString, [In] int multiByteLength, [Out] ushort* wideString, [In] int wideLength);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _invalid_parameter_noinfo();
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern uint SysStringLen([In] ushort* bstr);
 
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void _com_issue_error(int hresult);
+    internal static void _com_issue_error(int hresult)
+    {
+        Marshal.ThrowExceptionForHR(hresult);
+    }
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int VariantChangeType([In, Out] tagVARIANT* destination, [In] tagVARIANT* source, [In] ushort flags, [In] ushort type);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("OLEAUT32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int VariantClear([In, Out] tagVARIANT* variant);
@@ -372,17 +479,17 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     internal static extern void* _getFiberPtrId();
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _cexit();
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void Sleep([In] uint milliseconds);
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void abort();
@@ -391,7 +498,7 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __security_init_cookie();
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __FrameUnwindFilter([In, Out] _EXCEPTION_POINTERS* exceptionPointers);
@@ -413,7 +520,7 @@ internal unsafe partial class Module
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _Init_thread_lock();
 
-    [DllImport("", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void terminate();
@@ -746,7 +853,7 @@ internal unsafe partial class Module
     [SecuritySafeCritical]
     internal static ExcelFile GetExcelFile([In] al* self)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         return (ExcelFile)handle.Target;
     }
@@ -755,7 +862,7 @@ internal unsafe partial class Module
     [DebuggerStepThrough]
     internal static void FreeExcelFile([In] al* self)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         handle.Free();
         *((int*)self) = 0;
@@ -1218,6 +1325,10 @@ internal unsafe partial class Module
                 {
                     (cell).Style.Font.Weight = 700;
                 }
+                if (italic)
+                {
+                    (cell).Style.Font.Italic = true;
+                }
                 // String values get the text number format "@". Without it, text that looks like a
                 // number or a date could be shown as one when the file is reopened.
                 if (null != value && typeof(string) == value.GetType())
@@ -1294,7 +1405,7 @@ internal unsafe partial class Module
     [DebuggerStepThrough]
     internal static al* SetExcelFile([In] al* self, ExcelFile t)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         handle.Target = t;
         return self;
@@ -2271,7 +2382,7 @@ internal unsafe partial class Module
     [SecuritySafeCritical]
     internal static CellRange GetCellRange([In] fl* self)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         return (CellRange)handle.Target;
     }
@@ -2280,7 +2391,7 @@ internal unsafe partial class Module
     [DebuggerStepThrough]
     internal static fl* SetCellRange([In] fl* self, GemBox.Spreadsheet.CellRange t)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         handle.Target = t;
         return self;
@@ -2290,7 +2401,7 @@ internal unsafe partial class Module
     [DebuggerStepThrough]
     internal static void FreeCellRange(fl* self)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         handle.Free();
         *((int*)self) = 0;
@@ -2299,7 +2410,7 @@ internal unsafe partial class Module
     [SecuritySafeCritical]
     internal static ExcelWorksheet GetExcelWorksheet(fm* self)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         return (ExcelWorksheet)handle.Target;
     }
@@ -2308,7 +2419,7 @@ internal unsafe partial class Module
     [DebuggerStepThrough]
     internal static void FreeExcelWorksheet(fm* self)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         handle.Free();
         *((int*)self) = 0;
@@ -2586,7 +2697,7 @@ internal unsafe partial class Module
     [SecuritySafeCritical]
     internal static string GetErrorMessage(fn* self)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         return (string)handle.Target;
     }
@@ -2595,7 +2706,7 @@ internal unsafe partial class Module
     [DebuggerStepThrough]
     internal static fn* SetErrorMessage([In] fn* self, [In] string t)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         handle.Target = t;
         return self;
@@ -2605,7 +2716,7 @@ internal unsafe partial class Module
     [DebuggerStepThrough]
     internal static void FreeErrorMessage([In] fn* self)
     {
-        nint ptr = new((void*)*((int*)self));
+        IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
         handle.Free();
         *((int*)self) = 0;
@@ -2749,7 +2860,7 @@ internal unsafe partial class Module
     /// and must be decoded before use.
     /// </summary>
     [SecurityCritical]
-    internal static int _atexit_helper(delegate*<void> func, [In, Out] uint* __pexit_list_size, [In, Out] delegate*<void>** __ponexitend_e, [In, Out] delegate*<void>** __ponexitbegin_e)
+    internal static int _atexit_helper(delegate*<void> func, [In, Out] uint* __pexit_list_size, [In, Out] void*** __ponexitend_e, [In, Out] void*** __ponexitbegin_e)
     {
         bool lockTaken = true;
         delegate*<void> registered = null;
@@ -2763,8 +2874,8 @@ internal unsafe partial class Module
             {
                 try
                 {
-                    delegate*<void>* begin = (delegate*<void>*)DecodePointer(*(void**)__ponexitbegin_e);
-                    delegate*<void>* end = (delegate*<void>*)DecodePointer(*(void**)__ponexitend_e);
+                    void** begin = (void**)DecodePointer(*(void**)__ponexitbegin_e);
+                    void** end = (void**)DecodePointer(*(void**)__ponexitend_e);
                     int usedBytes = (int)((nint)end - (nint)begin);
                     // The list is full when the used entries reach the capacity minus one.
                     // Capacity is counted in 4-byte entries.
@@ -2777,8 +2888,8 @@ internal unsafe partial class Module
                             // example, 32 entries (128 bytes) become 64 entries (256 bytes).
                             uint growthBytes = currentBytes < 2048 ? currentBytes : 2048;
                             IntPtr reallocated = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(currentBytes + growthBytes)));
-                            end = (delegate*<void>*)((nint)reallocated.ToPointer() + usedBytes);
-                            begin = (delegate*<void>*)reallocated.ToPointer();
+                            end = (void**)((nint)reallocated.ToPointer() + usedBytes);
+                            begin = (void**)reallocated.ToPointer();
                             uint currentSize = *__pexit_list_size;
                             uint growth = 512U < currentSize ? 512U : currentSize;
                             *__pexit_list_size = currentSize + growth;
@@ -2787,17 +2898,17 @@ internal unsafe partial class Module
                         {
                             // If the larger growth fails, it retries with room for only 4 more
                             // entries. end is moved by the same offset as begin.
-                            IntPtr reallocated = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
-                            end = (delegate*<void>*)((nint)reallocated.ToPointer() - (nint)begin + (nint)end);
-                            begin = (delegate*<void>*)reallocated.ToPointer();
+                            IntPtr reallocated = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4 + 16)));
+                            end = (void**)((nint)reallocated.ToPointer() - (nint)begin + (nint)end);
+                            begin = (void**)reallocated.ToPointer();
                             *__pexit_list_size += 4;
                         }
                     }
                     *end = func;
-                    end = (delegate*<void>*)((nint)end + 4);
+                    end = (void**)((nint)end + 4);
                     registered = func;
-                    *__ponexitbegin_e = (delegate*<void>*)EncodePointer((void*)begin);
-                    *__ponexitend_e = (delegate*<void>*)EncodePointer((void*)end);
+                    *__ponexitbegin_e = (void**)EncodePointer((void*)begin);
+                    *__ponexitend_e = (void**)EncodePointer((void*)end);
                 }
                 catch (OutOfMemoryException)
                 {
@@ -2824,7 +2935,7 @@ internal unsafe partial class Module
         {
             // 128 bytes hold 32 four-byte entries, matching the initial list size of 32.
             IntPtr ptr = Marshal.AllocHGlobal(128);
-            pr = (delegate*<void>*)EncodePointer(ptr.ToPointer());
+            pr = (void**)EncodePointer(ptr.ToPointer());
             pv = pr;
             ps = 32;
             result = 1;
@@ -2839,7 +2950,7 @@ internal unsafe partial class Module
         if (AllocGlobalLock() == true)
         {
             IntPtr ptr = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(ptr.ToPointer());
+            __onexitbegin_app_domain = (void**)EncodePointer(ptr.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32;
         }
