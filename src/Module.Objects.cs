@@ -163,7 +163,9 @@ internal unsafe partial class Module
         if (0 < _Count && xf(self, newSize, false))
         {
             Fill(self, size, _Count, _Ch);
-            Resize(self, newSize, 0);
+            *((int*)self + 4) = (int)newSize;
+            ushort* chars = 8 <= *((int*)self + 5) ? *(ushort**)self : (ushort*)self;
+            chars[newSize] = 0;
         }
         return self;
     }
