@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Reflection;
 using GemBox.Spreadsheet;
 using e;
@@ -92,6 +93,58 @@ public unsafe class SpreadsheetTests
         Assert.Equal(1U, Module.Release(worksheet));
         Assert.Equal(0U, Module.Release(worksheet));
         Assert.Equal(0U, Module.Release(file));
+        File.Delete(path);
+    }
+
+    private const string Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+    private const string Relationships = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+    private const string ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.";
+
+    /// <summary>
+    /// An .xlsx file whose first sheet is a chart sheet and whose second is a worksheet, Data.
+    /// </summary>
+    private static void WriteChartSheetFile(string path)
+    {
+        using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+        {
+            string[] parts =
+            {
+                "[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"
+                    + $"<Override PartName=\"/xl/workbook.xml\" ContentType=\"{ContentType}sheet.main+xml\"/><Override PartName=\"/xl/chartsheets/sheet1.xml\" ContentType=\"{ContentType}chartsheet+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"{ContentType}worksheet+xml\"/></Types>",
+                "_rels/.rels", $"<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"{Relationships}/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>",
+                "xl/workbook.xml", $"<workbook xmlns=\"{Main}\" xmlns:r=\"{Relationships}\"><sheets><sheet name=\"Chart\" sheetId=\"1\" r:id=\"rId1\"/><sheet name=\"Data\" sheetId=\"2\" r:id=\"rId2\"/></sheets></workbook>",
+                "xl/_rels/workbook.xml.rels", $"<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"{Relationships}/chartsheet\" Target=\"chartsheets/sheet1.xml\"/><Relationship Id=\"rId2\" Type=\"{Relationships}/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>",
+                "xl/chartsheets/sheet1.xml", $"<chartsheet xmlns=\"{Main}\"><sheetViews><sheetView workbookViewId=\"0\"/></sheetViews></chartsheet>",
+                "xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{Main}\"><sheetData/></worksheet>",
+            };
+            for (int i = 0; i < parts.Length; i += 2)
+            {
+                using (StreamWriter writer = new StreamWriter(zip.CreateEntry(parts[i]).Open()))
+                {
+                    writer.Write(parts[i + 1]);
+                }
+            }
+        }
+    }
+
+    [Fact]
+    public void AChartSheetIsNoWorksheet()
+    {
+        string path = TempPath(".xlsx");
+        WriteChartSheetFile(path);
+        Module.Init();
+        ExcelFileC* file = Open(path);
+        Assert.Equal(1U, Module.GetWorksheetsCount(file));
+        fixed (char* data = "Data", chart = "Chart")
+        {
+            Assert.Equal(0U, Module.GetWorksheetIndex(file, (ushort*)data));
+            Assert.Equal(uint.MaxValue, Module.GetWorksheetIndex(file, (ushort*)chart));
+        }
+        ExcelWorksheetC* worksheet = (ExcelWorksheetC*)Module.GetWorksheet(file, 0);
+        Assert.Equal("Data", SheetOf(worksheet).Name);
+        Assert.True(null == Module.GetWorksheet(file, 1));
+        Module.Release(worksheet);
+        Module.Release(file);
         File.Delete(path);
     }
 
