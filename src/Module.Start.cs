@@ -165,11 +165,10 @@ internal unsafe partial class Module
     }
 
     /// <summary>
-    /// The static cleanup: tears down the module's ATL COM module.
+    /// The static cleanup: tears down the module's ATL COM module (its destructor runs Term).
     /// </summary>
     internal static void ri()
     {
-        AtlComModuleTerm(AtlComModule);
         AtlComModuleDestruct(AtlComModule);
         delete((void*)AtlComModule);
         AtlComModule = null;
