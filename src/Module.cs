@@ -1876,8 +1876,8 @@ internal unsafe partial class Module
         {
             do
             {
-                EraseSubtree(self, *(ey**)((int)node + 8));
-                node = *(ey**)node;
+                EraseSubtree(self, (ey*)*(int*)((int)node + 8));
+                node = (ey*)*(int*)node;
                 // The node's key string at offset 16 has to be destroyed before the 28-byte node
                 // is freed, or its heap buffer would be lost.
                 StringDestruct((dl*)((int)_Rootnode + 16));
@@ -1895,8 +1895,8 @@ internal unsafe partial class Module
         {
             do
             {
-                EraseSubtree(self, *(ek**)((int)node + 8));
-                node = *(ek**)node;
+                EraseSubtree(self, (ek*)*(int*)((int)node + 8));
+                node = (ek*)*(int*)node;
                 Deallocate(_Rootnode, 1u, 24u);
                 _Rootnode = node;
             }
@@ -1911,8 +1911,8 @@ internal unsafe partial class Module
         {
             do
             {
-                EraseSubtree(self, *(er**)((int)node + 8));
-                node = *(er**)node;
+                EraseSubtree(self, (er*)*(int*)((int)node + 8));
+                node = (er*)*(int*)node;
                 zw((eb*)((int)_Rootnode + 16));
                 Deallocate(_Rootnode, 1u, 36u);
                 _Rootnode = node;
@@ -1932,8 +1932,8 @@ internal unsafe partial class Module
         {
             do
             {
-                EraseSubtree(self, *(em**)((int)node + 8));
-                node = *(em**)node;
+                EraseSubtree(self, (em*)*(int*)((int)node + 8));
+                node = (em*)*(int*)node;
                 ee* entry = (ee*)((int)_Rootnode + 16);
                 ImplicitChannel* channel = (ImplicitChannel*)((int)entry + 8);
                 StringDestruct((dl*)channel);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 using e;
@@ -160,5 +161,56 @@ public unsafe class HelperTests
         Assert.Equal(0, (int)block & 31);
         Module.Deallocate(block, 4096U, 1U);
         Assert.True(block == Module.Allocate(4096U, 1U, true));
+    }
+
+    private static void KeysInOrder(int* node, List<long> keys, List<int> nodes)
+    {
+        if (0 != *((byte*)node + 13))
+        {
+            return;
+        }
+        KeysInOrder((int*)node[0], keys, nodes);
+        keys.Add(*(long*)(node + 4));
+        nodes.Add((int)node);
+        KeysInOrder((int*)node[2], keys, nodes);
+    }
+
+    [Fact]
+    public void MapKeepsKeysInOrderRefusesARepeatAndFreesEveryNode()
+    {
+        int* tree = (int*)Module.@new(8U);
+        Module.InitTree((et*)tree, null);
+        int* entry = (int*)Module.@new(48U);
+        var inserted = new List<bool>();
+        foreach (long key in new long[] { 50, 20, 80, 10, 30, 20, 90, 5 })
+        {
+            *(long*)entry = key;
+            fixed (char* name = "channel " + key)
+            {
+                Module.StringConstruct((dl*)(entry + 2), (ushort*)name);
+            }
+            long result = 0;
+            Module.Insert((ef*)tree, (fc*)&result, (du*)entry);
+            inserted.Add(0 != *((byte*)&result + 4));
+            Module.StringDestruct((dl*)(entry + 2));
+        }
+        Assert.Equal(new[] { true, true, true, true, true, false, true, true }, inserted);
+        Assert.Equal(7, tree[1]);
+        int* head = (int*)tree[0];
+        var keys = new List<long>();
+        var nodes = new List<int>();
+        KeysInOrder((int*)head[1], keys, nodes);
+        Assert.Equal(new long[] { 5, 10, 20, 30, 50, 80, 90 }, keys);
+        Assert.Equal(1, *((byte*)head[1] + 12));
+
+        Module.EraseSubtree((ef*)tree, (em*)head[1]);
+        var reused = new List<int>();
+        for (int i = 0; i < 7; i++)
+        {
+            reused.Add((int)Module.Allocate(1U, 64U, true));
+        }
+        reused.Sort();
+        nodes.Sort();
+        Assert.Equal(nodes, reused);
     }
 }
