@@ -19,16 +19,16 @@ internal unsafe partial class Module
     /// <summary>
     /// The number of domains that have started the module.
     /// </summary>
-    internal static int pb;
+    internal static int InitializedDomainCount;
 
     /// <summary>
-    /// What the start has done: the vtables (pa), the native initialisers (ph), the native start
-    /// run by this module (pe), the per-process stage (oy).
+    /// What the start has done: the vtables, the native initialisers, the native start run by this
+    /// module, the per-process stage.
     /// </summary>
-    internal static bool pa;
-    internal static bool ph;
-    internal static bool pe;
-    internal static bool oy;
+    internal static bool VtablesInitialized;
+    internal static bool NativeInitialized;
+    internal static bool NativeStartedHere;
+    internal static bool ProcessInitialized;
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 
     /// <summary>
@@ -40,11 +40,11 @@ internal unsafe partial class Module
     /// The process exit list: encoded begin, encoded end, size in entries.
     /// </summary>
     [FixedAddressValueType]
-    internal static void** pr;
+    internal static void** __onexitbegin_m;
     [FixedAddressValueType]
-    internal static void** pv;
+    internal static void** __onexitend_m;
     [FixedAddressValueType]
-    internal static uint ps;
+    internal static uint __exit_list_size;
 
     /// <summary>
     /// The vtable and native initialisers the vtables and native stages run. This module has none:
@@ -73,7 +73,7 @@ internal unsafe partial class Module
     /// Runs the stages in order. Each sets its error message first, so a failure names the stage.
     /// </summary>
     [SecurityCritical]
-    internal static void acr(LanguageSupport* self)
+    internal static void InitializeStages(LanguageSupport* self)
     {
         IsDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
 
@@ -83,7 +83,7 @@ internal unsafe partial class Module
         {
             ((delegate*<void>)initializer)();
         }
-        pa = true;
+        VtablesInitialized = true;
         VtablesProgress = Progress.Completed;
 
         if (!IsDefaultDomain)
@@ -93,7 +93,7 @@ internal unsafe partial class Module
 
         SetErrorMessage((fn*)self, "The C++ module failed to load during native initialization.\n");
         NativeProgress = Progress.Started;
-        ph = true;
+        NativeInitialized = true;
         if (!__scrt_is_safe_for_managed_code() || __scrt_native_startup_state.initializing == __scrt_current_native_startup_state)
         {
             abort();
@@ -106,7 +106,7 @@ internal unsafe partial class Module
                 ((delegate*<void>)initializer)();
             }
             __scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
-            pe = true;
+            NativeStartedHere = true;
         }
         NativeProgress = Progress.Completed;
 
@@ -115,7 +115,7 @@ internal unsafe partial class Module
         _initatexit_m();
         AtlComModule = AtlComModuleConstruct((CAtlComModule*)@new((uint)sizeof(CAtlComModule)));
         RegisterStaticCleanup();
-        oy = true;
+        ProcessInitialized = true;
         PerProcessProgress = Progress.Completed;
 
         SetErrorMessage((fn*)self, "The C++ module failed to load during appdomain initialization.\n");
@@ -128,13 +128,13 @@ internal unsafe partial class Module
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool abz()
+    internal static bool HasVtableInitializers()
     {
         return 0 != VtableInitializers.Length;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool aca()
+    internal static bool HasNativeInitializers()
     {
         return 0 != NativeInitializers.Length;
     }
@@ -144,7 +144,7 @@ internal unsafe partial class Module
     /// reach the default domain from another one, so it runs here, in place.
     /// </summary>
     [SecurityCritical]
-    internal static void acd()
+    internal static void InitializeInDefaultDomain()
     {
         if (NeedsInitialization())
         {
@@ -153,10 +153,10 @@ internal unsafe partial class Module
     }
 
     /// <summary>
-    /// Runs UninitializeDefaultDomain, in place for the reason given at acd.
+    /// Runs UninitializeDefaultDomain, in place for the reason given at InitializeInDefaultDomain.
     /// </summary>
     [SecurityCritical]
-    internal static void acu()
+    internal static void UninitializeInDefaultDomain()
     {
         if (NeedsUninitialization())
         {
@@ -167,7 +167,7 @@ internal unsafe partial class Module
     /// <summary>
     /// The static cleanup: tears down the module's ATL COM module (its destructor runs Term).
     /// </summary>
-    internal static void ri()
+    internal static void DestroyAtlComModule()
     {
         AtlComModuleDestruct(AtlComModule);
         delete((void*)AtlComModule);
@@ -177,9 +177,9 @@ internal unsafe partial class Module
     [SecurityCritical]
     internal static int _atexit_m(delegate*<void> func)
     {
-        fixed (uint* size = &ps)
-        fixed (void*** end = &pv)
-        fixed (void*** begin = &pr)
+        fixed (uint* size = &__exit_list_size)
+        fixed (void*** end = &__onexitend_m)
+        fixed (void*** begin = &__onexitbegin_m)
         {
             return _atexit_helper((delegate*<void>)EncodePointer(func), size, end, begin);
         }
@@ -188,9 +188,9 @@ internal unsafe partial class Module
     [SecurityCritical]
     internal static void _exit_callback()
     {
-        fixed (uint* size = &ps)
-        fixed (void*** end = &pv)
-        fixed (void*** begin = &pr)
+        fixed (uint* size = &__exit_list_size)
+        fixed (void*** end = &__onexitend_m)
+        fixed (void*** begin = &__onexitbegin_m)
         {
             RunExitList(size, end, begin);
         }
@@ -235,20 +235,20 @@ internal unsafe partial class Module
     }
 
     [SecurityCritical]
-    internal static void adh(object value)
+    internal static void SetLockObject(object value)
     {
         LockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
     [SecurityCritical]
-    internal static object adi()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         return null == handle ? null : ((GCHandle)handle).Target;
     }
 
     [SecurityCritical]
-    internal static void adj()
+    internal static void FreeLockHandle()
     {
         ValueType handle = GetLockHandle();
         if (null != handle)
@@ -262,7 +262,7 @@ internal unsafe partial class Module
     /// Lets a missing assembly load from the module's folder and sets the licence. Runs before any
     /// workbook is used.
     /// </summary>
-    internal static void abr()
+    internal static void RegisterResolverAndLicense()
     {
         AppDomain.CurrentDomain.AssemblyResolve += AssemblyResolveHandler;
         SetLicense();

@@ -527,7 +527,7 @@ internal unsafe partial class Module
 
     internal static void RegisterStaticCleanup()
     {
-        _atexit_m(&ri);
+        _atexit_m(&DestroyAtlComModule);
     }
 
     /// <summary>
@@ -693,7 +693,7 @@ internal unsafe partial class Module
 
     internal static void Init()
     {
-        abr();
+        RegisterResolverAndLicense();
     }
 
     internal static int QueryInterface(ExcelFileC* self, _GUID* iid, void** ppvObj)
@@ -2501,7 +2501,7 @@ internal unsafe partial class Module
     internal static bool NeedsInitialization()
     {
         bool flag;
-        if (abz() && !pa || aca() && !ph && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+        if (HasVtableInitializers() && !VtablesInitialized || HasNativeInitializers() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
         {
             flag = true;
         }
@@ -2515,7 +2515,7 @@ internal unsafe partial class Module
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsUninitialization()
     {
-        return oy;
+        return ProcessInitialized;
     }
 
     internal static void ResetInitialized()
@@ -2557,7 +2557,7 @@ internal unsafe partial class Module
     internal static void InitializeDefaultAppDomain(LanguageSupport* self)
     {
         SetErrorMessage((fn*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        acd();
+        InitializeInDefaultDomain();
     }
 
     [SecurityCritical]
@@ -2578,14 +2578,14 @@ internal unsafe partial class Module
     internal static int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
-        pa = false;
-        if (pe)
+        VtablesInitialized = false;
+        if (NativeStartedHere)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            pe = false;
+            NativeStartedHere = false;
         }
-        ph = false;
+        NativeInitialized = false;
         return 0;
     }
 
@@ -2599,13 +2599,13 @@ internal unsafe partial class Module
         // initializing.
         if (Initialized != 0 && Interlocked.Exchange(ref Uninitialized, 1) == 0)
         {
-            // pb counts the domains that have initialized. Only the last one to unload runs the
-            // process-wide teardown in acu.
-            bool lastDomain = Interlocked.Decrement(ref pb) == 0;
+            // InitializedDomainCount counts the domains that have initialized. Only the last one to
+            // unload runs the process-wide teardown in UninitializeInDefaultDomain.
+            bool lastDomain = Interlocked.Decrement(ref InitializedDomainCount) == 0;
             UninitializeAppDomain();
             if (lastDomain)
             {
-                acu();
+                UninitializeInDefaultDomain();
             }
         }
     }
@@ -2621,11 +2621,11 @@ internal unsafe partial class Module
     {
         try
         {
-            bool lastDomain = Interlocked.Decrement(ref pb) == 0;
+            bool lastDomain = Interlocked.Decrement(ref InitializedDomainCount) == 0;
             UninitializeAppDomain();
             if (lastDomain)
             {
-                acu();
+                UninitializeInDefaultDomain();
             }
         }
         catch (Exception ex)
@@ -2669,10 +2669,10 @@ internal unsafe partial class Module
             }
             finally
             {
-                Interlocked.Increment(ref pb);
+                Interlocked.Increment(ref InitializedDomainCount);
                 flag = true;
             }
-            acr(self);
+            InitializeStages(self);
         }
         catch (Exception ex)
         {
@@ -2750,7 +2750,7 @@ internal unsafe partial class Module
     internal static void InitLockHandle(object value)
     {
         LockHandle = null;
-        adh(value);
+        SetLockObject(value);
     }
 
     [SecurityCritical]
@@ -2758,7 +2758,7 @@ internal unsafe partial class Module
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockValid()
     {
-        if (null != adi())
+        if (null != GetLockObject())
         {
             return true;
         }
@@ -2767,7 +2767,7 @@ internal unsafe partial class Module
 
     /// <summary>
     /// The lock object is created when the first reference is taken, and the count is restarted.
-    /// ReleaseLockRef releases it through adj when the count drops back to 0.
+    /// ReleaseLockRef releases it through FreeLockHandle when the count drops back to 0.
     /// </summary>
     [SecurityCritical]
     [DebuggerStepThrough]
@@ -2788,7 +2788,7 @@ internal unsafe partial class Module
         LockRefCount = LockRefCount - 1;
         if (0 == LockRefCount)
         {
-            adj();
+            FreeLockHandle();
         }
     }
 
@@ -2796,14 +2796,14 @@ internal unsafe partial class Module
     [DebuggerStepThrough]
     internal static void EnterLock()
     {
-        Monitor.Enter(adi());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static void ExitLock()
     {
-        Monitor.Exit(adi());
+        Monitor.Exit(GetLockObject());
     }
 
     /// <summary>
@@ -2935,9 +2935,9 @@ internal unsafe partial class Module
         {
             // 128 bytes hold 32 four-byte entries, matching the initial list size of 32.
             IntPtr ptr = Marshal.AllocHGlobal(128);
-            pr = (void**)EncodePointer(ptr.ToPointer());
-            pv = pr;
-            ps = 32;
+            __onexitbegin_m = (void**)EncodePointer(ptr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32;
             result = 1;
         }
         return result;
