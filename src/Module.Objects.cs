@@ -44,7 +44,7 @@ internal unsafe partial class Module
     /// Builds the 36-byte worksheet object: no vtable, the worksheet's handle, an empty handle for
     /// the cached range, a reference count of 1, the index and no cached range yet (-1).
     /// </summary>
-    internal static ExcelWorksheetC* aau(ExcelWorksheetC* self, ExcelWorksheet worksheet, int index)
+    internal static ExcelWorksheetC* ConstructWorksheet(ExcelWorksheetC* self, ExcelWorksheet worksheet, int index)
     {
         *(int*)self = 0;
         *((int*)self + 1) = (int)((IntPtr)GCHandle.Alloc(worksheet)).ToPointer();
@@ -100,7 +100,7 @@ internal unsafe partial class Module
     /// are moved inline. The string is then inline: capacity 7, length _Newsize. The first 8 bytes
     /// are cleared first, because int 0 is read back as an 8-byte pointer here.
     /// </summary>
-    internal static void wj(aj* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
+    internal static void Tidy(aj* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
     {
         ushort* buffer = *(ushort**)self;
         bool onHeap = _Built && 8 <= *((int*)self + 5);
@@ -121,7 +121,7 @@ internal unsafe partial class Module
     /// fits inline moves back there. Returns whether _Newsize is above 0.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool xf(aj* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)] bool _Trim)
+    internal static bool Grow(aj* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)] bool _Trim)
     {
         uint size = (uint)(*((int*)self + 4));
         uint capacity = (uint)(*((int*)self + 5));
@@ -144,7 +144,7 @@ internal unsafe partial class Module
         }
         else if (_Trim && _Newsize < 8)
         {
-            wj(self, true, _Newsize < size ? _Newsize : size);
+            Tidy(self, true, _Newsize < size ? _Newsize : size);
         }
         else if (0 == _Newsize)
         {
@@ -156,11 +156,11 @@ internal unsafe partial class Module
     /// <summary>
     /// Appends _Count copies of _Ch.
     /// </summary>
-    internal static aj* xh(aj* self, uint _Count, ushort _Ch)
+    internal static aj* AppendChars(aj* self, uint _Count, ushort _Ch)
     {
         uint size = (uint)(*((int*)self + 4));
         uint newSize = size + _Count;
-        if (0 < _Count && xf(self, newSize, false))
+        if (0 < _Count && Grow(self, newSize, false))
         {
             Fill(self, size, _Count, _Ch);
             *((int*)self + 4) = (int)newSize;
@@ -174,7 +174,7 @@ internal unsafe partial class Module
     /// Builds shared BSTR data holding the text of left followed by that of right, with a reference
     /// count of 1.
     /// </summary>
-    internal static _bstr_t.Data_t* tk(_bstr_t.Data_t* self, _bstr_t* left, _bstr_t* right)
+    internal static _bstr_t.Data_t* DataConcat(_bstr_t.Data_t* self, _bstr_t* left, _bstr_t* right)
     {
         uint leftData = *(uint*)left;
         uint rightData = *(uint*)right;
@@ -198,7 +198,7 @@ internal unsafe partial class Module
     /// <summary>
     /// Drops one reference to shared BSTR data; the last one frees it.
     /// </summary>
-    internal static void tl(uint data)
+    internal static void DataRelease(uint data)
     {
         if (0 == Interlocked.Decrement(ref *((int*)data + 2)))
         {
@@ -207,27 +207,27 @@ internal unsafe partial class Module
         }
     }
 
-    internal static ew* xx(es* self)
+    internal static ew* BuyHeadNode(es* self)
     {
         return BuyHeadNode(36U);
     }
 
-    internal static ew* xt(ep* self)
+    internal static ew* BuyHeadNode(ep* self)
     {
         return BuyHeadNode(24U);
     }
 
-    internal static ew* xp(en* self)
+    internal static ew* BuyHeadNode(en* self)
     {
         return BuyHeadNode(28U);
     }
 
-    internal static ew* yb(et* self)
+    internal static ew* BuyHeadNode(et* self)
     {
         return BuyHeadNode(64U);
     }
 
-    internal static ew* yf(ex* self)
+    internal static ew* BuyHeadNode(ex* self)
     {
         return BuyHeadNode(40U);
     }
@@ -249,7 +249,7 @@ internal unsafe partial class Module
     /// A new red 64-byte node for the tree, holding a copy of the 48-byte entry at +16, its
     /// ImplicitChannel's string copied as a new one.
     /// </summary>
-    internal static em* zo(et* self, du* entry)
+    internal static em* BuyNode(et* self, du* entry)
     {
         int* node = (int*)Allocate(1U, 64U, true);
         node[0] = node[1] = node[2] = *(int*)self;
@@ -266,7 +266,7 @@ internal unsafe partial class Module
     /// names the key's type: its first 8 bytes are compared as one 64-bit integer. Keys are unique,
     /// so _Leftish, which only places equal keys, changes nothing here.
     /// </summary>
-    internal static fc* zp(ef* self, fc* result, [MarshalAs(UnmanagedType.U1)] bool _Leftish, ee* value, em* node)
+    internal static fc* InsertNode(ef* self, fc* result, [MarshalAs(UnmanagedType.U1)] bool _Leftish, ee* value, em* node)
     {
         int* head = (int*)*(int*)self;
         int* newNode = (int*)node;
@@ -377,7 +377,7 @@ internal unsafe partial class Module
     /// <summary>
     /// Destroys the 20-byte map value: its string at +8 after the 8-byte key.
     /// </summary>
-    internal static void zw(eb* self)
+    internal static void DestroyMapValue(eb* self)
     {
         StringDestruct((dl*)((int)self + 8));
     }
@@ -387,7 +387,7 @@ internal unsafe partial class Module
     /// own memory, so each is freed as a plain block; a left child is rotated up first, so no
     /// stack is needed.
     /// </summary>
-    internal static void xc(eh* self)
+    internal static void Clear(eh* self)
     {
         int* head = (int*)*(int*)self;
         int* node = (int*)head[1];

@@ -14,7 +14,7 @@ internal unsafe partial class Module
     /// <summary>
     /// std::wstring's npos.
     /// </summary>
-    internal const uint pz = uint.MaxValue;
+    internal const uint npos = uint.MaxValue;
 
     /// <summary>
     /// The number of domains that have started the module.

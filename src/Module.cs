@@ -321,7 +321,7 @@ internal unsafe partial class Module
                 return position;
             }
         }
-        return pz;
+        return npos;
     }
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -353,7 +353,7 @@ internal unsafe partial class Module
         {
             throw new ArgumentOutOfRangeException(nameof(offset));
         }
-        // pz, or any count past the end, stops at the end of its string.
+        // npos, or any count past the end, stops at the end of its string.
         count = count < size - offset ? count : size - offset;
         replacementCount = replacementCount < replacementSize - replacementOffset ? replacementCount : replacementSize - replacementOffset;
         // The text is built in a new buffer, so the replacement may be self.
@@ -760,7 +760,7 @@ internal unsafe partial class Module
                         IExcelWorksheet* worksheetPtr = null;
                         if (null != result)
                         {
-                            worksheetPtr = (IExcelWorksheet*)aau(result, worksheet, (int)worksheetIndex);
+                            worksheetPtr = (IExcelWorksheet*)ConstructWorksheet(result, worksheet, (int)worksheetIndex);
                         }
                         constructed = true;
                         return worksheetPtr;
@@ -991,7 +991,7 @@ internal unsafe partial class Module
         uint data = *((uint*)self);
         if (0 != data)
         {
-            tl(data);
+            DataRelease(data);
             *((int*)self) = 0;
         }
     }
@@ -1010,7 +1010,7 @@ internal unsafe partial class Module
         {
             if (null != data)
             {
-                result = tk(data, self, s);
+                result = DataConcat(data, self, s);
                 constructed = true;
             }
             else
@@ -1033,7 +1033,7 @@ internal unsafe partial class Module
         uint oldData = *((uint*)self);
         if (0 != oldData)
         {
-            tl(oldData);
+            DataRelease(oldData);
             *((int*)self) = 0;
         }
         *(int*)self = (int)result;
@@ -1415,7 +1415,7 @@ internal unsafe partial class Module
     {
         *((int*)self) = 0;
         *((int*)self + 1) = 0;
-        *(int*)self = (int)xx((es*)self);
+        *(int*)self = (int)BuyHeadNode((es*)self);
         return self;
     }
 
@@ -1423,7 +1423,7 @@ internal unsafe partial class Module
     {
         *((int*)self) = 0;
         *((int*)self + 1) = 0;
-        *(int*)self = (int)xt((ep*)self);
+        *(int*)self = (int)BuyHeadNode((ep*)self);
         return self;
     }
 
@@ -1463,14 +1463,14 @@ internal unsafe partial class Module
     }
 
     /// <summary>
-    /// The self-assignment check matters: without it, self would be released by wj and then copied
+    /// The self-assignment check matters: without it, self would be released by Tidy and then copied
     /// from its own released state.
     /// </summary>
     internal static aj* MoveAssign(aj* self, aj* _Right)
     {
         if (self != _Right)
         {
-            wj(self, true, 0U);
+            Tidy(self, true, 0U);
             AssignRvalue(self, _Right);
         }
         return self;
@@ -1509,7 +1509,7 @@ internal unsafe partial class Module
     {
         if (self != _Right)
         {
-            xc(self);
+            Clear(self);
             uint size;
             ew* head = *(ew**)self;
             *(int*)self = *(int*)_Right;
@@ -1725,7 +1725,7 @@ internal unsafe partial class Module
 
     /// <summary>
     /// Shrinking only lowers the length and writes a new terminator, so the capacity is kept.
-    /// Growing appends _Ch characters through xh.
+    /// Growing appends _Ch characters through AppendChars.
     /// </summary>
     internal static void Resize(aj* self, uint _Newsize, [In] ushort _Ch)
     {
@@ -1746,14 +1746,14 @@ internal unsafe partial class Module
         }
         else
         {
-            xh(self, _Newsize - size, _Ch);
+            AppendChars(self, _Newsize - size, _Ch);
         }
     }
 
     /// <summary>
     /// Moves _Right into self. An inline string is copied along with its terminator, which is
     /// length + 1 wide characters. A heap string has its pointer taken over, and _Right's pointer
-    /// is cleared so the buffer is not freed twice. Afterwards _Right is reset by wj.
+    /// is cleared so the buffer is not freed twice. Afterwards _Right is reset by Tidy.
     /// </summary>
     internal static void AssignRvalue(aj* self, aj* _Right)
     {
@@ -1775,14 +1775,14 @@ internal unsafe partial class Module
         }
         *((int*)self + 4) = *((int*)_Right + 4);
         *((int*)self + 5) = *((int*)_Right + 5);
-        wj(_Right, false, 0U);
+        Tidy(_Right, false, 0U);
     }
 
     internal static en* InitTree(en* self, eo* _Parg)
     {
         *((int*)self) = 0;
         *((int*)self + 1) = 0;
-        *(int*)self = (int)xp(self);
+        *(int*)self = (int)BuyHeadNode(self);
         return self;
     }
 
@@ -1807,7 +1807,7 @@ internal unsafe partial class Module
     {
         *((int*)self) = 0;
         *((int*)self + 1) = 0;
-        *(int*)self = (int)yb(self);
+        *(int*)self = (int)BuyHeadNode(self);
         return self;
     }
 
@@ -1815,7 +1815,7 @@ internal unsafe partial class Module
     {
         *((int*)self) = 0;
         *((int*)self + 1) = 0;
-        *(int*)self = (int)yf(self);
+        *(int*)self = (int)BuyHeadNode(self);
         return self;
     }
 
@@ -1913,7 +1913,7 @@ internal unsafe partial class Module
             {
                 EraseSubtree(self, (er*)*(int*)((int)node + 8));
                 node = (er*)*(int*)node;
-                zw((eb*)((int)_Rootnode + 16));
+                DestroyMapValue((eb*)((int)_Rootnode + 16));
                 Deallocate(_Rootnode, 1u, 36u);
                 _Rootnode = node;
             }
@@ -1954,7 +1954,7 @@ internal unsafe partial class Module
         if (size <= _Newcap && *((int*)self + 5) != (int)_Newcap)
         {
             uint oldSize = size;
-            if (xf(self, _Newcap, true))
+            if (Grow(self, _Newcap, true))
             {
                 *((int*)self + 4) = (int)oldSize;
                 ushort* basePtr;
@@ -2005,8 +2005,8 @@ internal unsafe partial class Module
 
     internal static fc* Insert(ef* self, fc* result, du* key)
     {
-        em* node = zo((et*)self, key);
-        zp(self, result, false, (ee*)((int)node + 16), node);
+        em* node = BuyNode((et*)self, key);
+        InsertNode(self, result, false, (ee*)((int)node + 16), node);
         return result;
     }
 
@@ -2030,7 +2030,7 @@ internal unsafe partial class Module
 
     internal static void* DeletingDestructor(eb* self, uint flags)
     {
-        zw(self);
+        DestroyMapValue(self);
         if ((flags & 1u) != 0u)
         {
             delete((void*)self, 20U);
@@ -2063,14 +2063,14 @@ internal unsafe partial class Module
         {
             uint replaceStringLength = StringLength(replaceString);
             position = StringFind(str, searchString, 0U);
-            if (pz != position)
+            if (npos != position)
             {
                 do
                 {
-                    StringReplace(str, position, searchStringLength, replaceString, 0U, pz);
+                    StringReplace(str, position, searchStringLength, replaceString, 0U, npos);
                     position = StringFind(str, searchString, position + replaceStringLength);
                 }
-                while (pz != position);
+                while (npos != position);
             }
         }
     }

@@ -54,7 +54,7 @@ public unsafe class HelperTests
     private static aj* NewWString(string text)
     {
         aj* self = (aj*)Module.@new(24U);
-        Module.wj(self, false, 0U);
+        Module.Tidy(self, false, 0U);
         Module.Resize(self, (uint)text.Length, 'x');
         fixed (char* chars = text)
         {
