@@ -5,6 +5,7 @@ using GemBox.Spreadsheet;
 using e;
 using ni.usi.easyImpl.ExcelReader;
 using ni.util.str;
+using std;
 
 /// <summary>
 /// The module's objects and helpers that the rest of Module.cs calls: the file, worksheet and
@@ -100,7 +101,7 @@ internal unsafe partial class Module
     /// are moved inline. The string is then inline: capacity 7, length _Newsize. The first 8 bytes
     /// are cleared first, because int 0 is read back as an 8-byte pointer here.
     /// </summary>
-    internal static void Tidy(aj* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
+    internal static void Tidy(wstring* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
     {
         ushort* buffer = *(ushort**)self;
         bool onHeap = _Built && 8 <= *((int*)self + 5);
@@ -121,7 +122,7 @@ internal unsafe partial class Module
     /// fits inline moves back there. Returns whether _Newsize is above 0.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool Grow(aj* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)] bool _Trim)
+    internal static bool Grow(wstring* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)] bool _Trim)
     {
         uint size = (uint)(*((int*)self + 4));
         uint capacity = (uint)(*((int*)self + 5));
@@ -156,7 +157,7 @@ internal unsafe partial class Module
     /// <summary>
     /// Appends _Count copies of _Ch.
     /// </summary>
-    internal static aj* AppendChars(aj* self, uint _Count, ushort _Ch)
+    internal static wstring* AppendChars(wstring* self, uint _Count, ushort _Ch)
     {
         uint size = (uint)(*((int*)self + 4));
         uint newSize = size + _Count;

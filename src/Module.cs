@@ -1432,7 +1432,7 @@ internal unsafe partial class Module
     /// means the characters are on the heap and the first int points to them. A smaller capacity
     /// means they sit inline in the object itself. The end is base + length × 2 bytes.
     /// </summary>
-    internal static db* StringEnd(aj* self, db* result)
+    internal static db* StringEnd(wstring* self, db* result)
     {
         ushort* ptr;
         if (8 <= *((int*)self + 5))
@@ -1447,7 +1447,7 @@ internal unsafe partial class Module
         return result;
     }
 
-    internal static db* StringBegin(aj* self, db* result)
+    internal static db* StringBegin(wstring* self, db* result)
     {
         ushort* ptr;
         if (8 <= *((int*)self + 5))
@@ -1466,7 +1466,7 @@ internal unsafe partial class Module
     /// The self-assignment check matters: without it, self would be released by Tidy and then copied
     /// from its own released state.
     /// </summary>
-    internal static aj* MoveAssign(aj* self, aj* _Right)
+    internal static wstring* MoveAssign(wstring* self, wstring* _Right)
     {
         if (self != _Right)
         {
@@ -1536,7 +1536,7 @@ internal unsafe partial class Module
     /// characters at _Ptr. Returns uint.MaxValue for an empty set or an empty string. An _Off past
     /// the end is clamped to the last character.
     /// </summary>
-    internal static uint FindLastOf(aj* self, ushort* _Ptr, uint _Off, uint _Count)
+    internal static uint FindLastOf(wstring* self, ushort* _Ptr, uint _Off, uint _Count)
     {
         if (_Count > 0u)
         {
@@ -1597,7 +1597,7 @@ internal unsafe partial class Module
     /// empty pattern it returns _Off clamped to the string size. A pattern longer than the string
     /// never matches.
     /// </summary>
-    internal static uint ReverseFind(aj* self, ushort* _Ptr, uint _Off, uint _Count)
+    internal static uint ReverseFind(wstring* self, ushort* _Ptr, uint _Off, uint _Count)
     {
         uint size;
 
@@ -1658,7 +1658,7 @@ internal unsafe partial class Module
     /// index of the match, or uint.MaxValue if there is none. An empty pattern matches at _Off
     /// whenever _Off is not past the end.
     /// </summary>
-    internal static uint Find(aj* self, ushort* _Ptr, uint _Off, uint _Count)
+    internal static uint Find(wstring* self, ushort* _Ptr, uint _Off, uint _Count)
     {
         if ((_Count == 0) && (_Off <= (uint)(*((int*)self + 4))))
         {
@@ -1727,7 +1727,7 @@ internal unsafe partial class Module
     /// Shrinking only lowers the length and writes a new terminator, so the capacity is kept.
     /// Growing appends _Ch characters through AppendChars.
     /// </summary>
-    internal static void Resize(aj* self, uint _Newsize, [In] ushort _Ch)
+    internal static void Resize(wstring* self, uint _Newsize, [In] ushort _Ch)
     {
         uint size = (uint)(*((int*)self + 4));
         ushort* basePtr;
@@ -1755,7 +1755,7 @@ internal unsafe partial class Module
     /// length + 1 wide characters. A heap string has its pointer taken over, and _Right's pointer
     /// is cleared so the buffer is not freed twice. Afterwards _Right is reset by Tidy.
     /// </summary>
-    internal static void AssignRvalue(aj* self, aj* _Right)
+    internal static void AssignRvalue(wstring* self, wstring* _Right)
     {
         if ((uint)(*((int*)_Right + 5)) < 8)
         {
@@ -1823,7 +1823,7 @@ internal unsafe partial class Module
     /// Writes _Count copies of _Ch starting at _Off. The caller must make sure _Off + _Count is
     /// within the buffer; nothing is checked here.
     /// </summary>
-    internal static void Fill(aj* self, uint _Off, uint _Count, ushort _Ch)
+    internal static void Fill(wstring* self, uint _Off, uint _Count, ushort _Ch)
     {
         ushort* basePtr;
 
@@ -1948,7 +1948,7 @@ internal unsafe partial class Module
     /// Acts only when the new capacity can still hold the current length and differs from the
     /// present capacity. After reallocation the old length and its terminator are restored.
     /// </summary>
-    internal static void Reserve(aj* self, uint _Newcap)
+    internal static void Reserve(wstring* self, uint _Newcap)
     {
         uint size = (uint)(*((int*)self + 4));
         if (size <= _Newcap && *((int*)self + 5) != (int)_Newcap)

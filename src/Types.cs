@@ -151,6 +151,14 @@ namespace std
     internal struct nothrow_t
     {
     }
+
+    /// <summary>
+    /// MSVC's std::wstring: 8 inline characters or int 0 the buffer, int 4 length, int 5 capacity.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Size = 24)]
+    internal struct wstring
+    {
+    }
 }
 
 namespace msclr.interop.details
@@ -262,14 +270,6 @@ namespace ni.usi.easyImpl.ExcelReader
 
 namespace e
 {
-    /// <summary>
-    /// MSVC's std::wstring: 8 inline characters or int 0 the buffer, int 4 length, int 5 capacity.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct aj
-    {
-    }
-
     /// <summary>
     /// Int 0 is a GCHandle; al holds an ExcelFile, fl a CellRange, fm an ExcelWorksheet, fn a
     /// string.

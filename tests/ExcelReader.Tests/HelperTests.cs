@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using e;
 using ni.util.str;
+using std;
 using Xunit;
 
 /// <summary>
@@ -51,9 +52,9 @@ public unsafe class HelperTests
         Module.StringDestruct(text);
     }
 
-    private static aj* NewWString(string text)
+    private static wstring* NewWString(string text)
     {
-        aj* self = (aj*)Module.@new(24U);
+        wstring* self = (wstring*)Module.@new(24U);
         Module.Tidy(self, false, 0U);
         Module.Resize(self, (uint)text.Length, 'x');
         fixed (char* chars = text)
@@ -63,7 +64,7 @@ public unsafe class HelperTests
         return self;
     }
 
-    private static string TextOf(aj* self)
+    private static string TextOf(wstring* self)
     {
         db begin, end;
         Module.StringBegin(self, &begin);
@@ -74,7 +75,7 @@ public unsafe class HelperTests
     [Fact]
     public void WStringGrowsOntoTheHeapAndSearches()
     {
-        aj* text = NewWString("abcabcabcab");
+        wstring* text = NewWString("abcabcabcab");
         Assert.True(8 <= *((int*)text + 5));
         Assert.Equal("abcabcabcab", TextOf(text));
         fixed (char* bc = "bc", a = "a")
@@ -88,11 +89,11 @@ public unsafe class HelperTests
             Assert.Equal(uint.MaxValue, Module.FindLastOf(text, (ushort*)a, 5U, 0U));
         }
 
-        aj* target = NewWString("0123456789");
+        wstring* target = NewWString("0123456789");
         Module.MoveAssign(target, text);
         Assert.Equal("abcabcabcab", TextOf(target));
         Assert.Equal((0, 7), (*((int*)text + 4), *((int*)text + 5)));
-        aj* inline = NewWString("xyz");
+        wstring* inline = NewWString("xyz");
         Module.MoveAssign(target, inline);
         Assert.Equal("xyz", TextOf(target));
         Assert.Equal(7, *((int*)target + 5));
