@@ -257,7 +257,7 @@ internal unsafe partial class Module
         *((byte*)node + 12) = 0;
         *((byte*)node + 13) = 0;
         memmove(node + 4, entry, 48U);
-        StringConstruct((dl*)(node + 6), StringCStr((dl*)((int)entry + 8)));
+        StringConstruct((WideString*)(node + 6), StringCStr((WideString*)((int)entry + 8)));
         return (em*)node;
     }
 
@@ -380,7 +380,7 @@ internal unsafe partial class Module
     /// </summary>
     internal static void DestroyMapValue(eb* self)
     {
-        StringDestruct((dl*)((int)self + 8));
+        StringDestruct((WideString*)((int)self + 8));
     }
 
     /// <summary>

@@ -203,7 +203,7 @@ internal unsafe partial class Module
     internal static extern void __std_exception_destroy(__std_exception_data* data);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static dl* StringConstruct(dl* self)
+    internal static WideString* StringConstruct(WideString* self)
     {
         ushort* buffer = (ushort*)@new(2U);
         if (null == buffer)
@@ -219,14 +219,14 @@ internal unsafe partial class Module
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringConstruct(dl* self, dl* left, dl* right);
+    internal static extern WideString* StringConstruct(WideString* self, WideString* left, WideString* right);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringConstruct(dl* self, dl* other);
+    internal static extern WideString* StringConstruct(WideString* self, WideString* other);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static dl* StringConstruct(dl* self, [In] ushort* text)
+    internal static WideString* StringConstruct(WideString* self, [In] ushort* text)
     {
         uint length = 0;
         while (0 != text[length])
@@ -234,13 +234,13 @@ internal unsafe partial class Module
             length += 1;
         }
         StringConstruct(self);
-        StringResize(self, length, 0, dl.BufferStrategy.Exact);
+        StringResize(self, length, 0, WideString.BufferStrategy.Exact);
         memmove(StringGetBuffer(self, 0U), text, length * 2);
         return self;
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal static void StringDestruct(dl* self)
+    internal static void StringDestruct(WideString* self)
     {
         delete((void*)*((uint*)self));
         *(int*)self = 0;
@@ -250,31 +250,31 @@ internal unsafe partial class Module
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringAssign(dl* self, [In] ushort* text);
+    internal static extern WideString* StringAssign(WideString* self, [In] ushort* text);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringAssign(dl* self, [In] ushort* text, uint length);
+    internal static extern WideString* StringAssign(WideString* self, [In] ushort* text, uint length);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringAppend(dl* self, [In] ushort* text);
+    internal static extern WideString* StringAppend(WideString* self, [In] ushort* text);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static ushort* StringCStr(dl* self)
+    internal static ushort* StringCStr(WideString* self)
     {
         return (ushort*)*((uint*)self);
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal static ushort* StringGetBuffer(dl* self, uint offset)
+    internal static ushort* StringGetBuffer(WideString* self, uint offset)
     {
         return (ushort*)*((uint*)self) + offset;
     }
 
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool StringLess(dl* left, dl* right)
+    internal static bool StringLess(WideString* left, WideString* right)
     {
         uint leftLength = StringLength(left);
         uint rightLength = StringLength(right);
@@ -284,32 +284,32 @@ internal unsafe partial class Module
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern int StringCompare(dl* self, [In] ushort* text);
+    internal static extern int StringCompare(WideString* self, [In] ushort* text);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern int StringCompareNoCase(dl* self, [In] ushort* text);
+    internal static extern int StringCompareNoCase(WideString* self, [In] ushort* text);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern int StringCompareNoCase(dl* self, dl* other);
+    internal static extern int StringCompareNoCase(WideString* self, WideString* other);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint StringCapacity(dl* self);
+    internal static extern uint StringCapacity(WideString* self);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static uint StringLength(dl* self)
+    internal static uint StringLength(WideString* self)
     {
         return (uint)(*((int*)self + 1));
     }
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringSubstr(dl* self, [In] dl* result, [In] uint offset, [In] uint count);
+    internal static extern WideString* StringSubstr(WideString* self, [In] WideString* result, [In] uint offset, [In] uint count);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static uint StringFind(dl* self, [In] dl* search, [In] uint offset)
+    internal static uint StringFind(WideString* self, [In] WideString* search, [In] uint offset)
     {
         uint size = StringLength(self);
         uint count = StringLength(search);
@@ -326,26 +326,26 @@ internal unsafe partial class Module
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint StringFind(dl* self, ushort ch, [In] uint offset);
+    internal static extern uint StringFind(WideString* self, ushort ch, [In] uint offset);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint StringReverseFind(dl* self, [In] dl* search, [In] uint offset);
+    internal static extern uint StringReverseFind(WideString* self, [In] WideString* search, [In] uint offset);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint StringFindFirstOf(dl* self, [In] dl* search, [In] uint offset);
+    internal static extern uint StringFindFirstOf(WideString* self, [In] WideString* search, [In] uint offset);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern uint StringFindLastOf(dl* self, [In] dl* search, [In] uint offset);
+    internal static extern uint StringFindLastOf(WideString* self, [In] WideString* search, [In] uint offset);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern dl* StringReserve(dl* self, [In] uint length, [In] uint capacity, dl.BufferStrategy strategy);
+    internal static extern WideString* StringReserve(WideString* self, [In] uint length, [In] uint capacity, WideString.BufferStrategy strategy);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static dl* StringReplace(dl* self, [In] uint offset, [In] uint count, [In] dl* replacement, [In] uint replacementOffset, [In] uint replacementCount)
+    internal static WideString* StringReplace(WideString* self, [In] uint offset, [In] uint count, [In] WideString* replacement, [In] uint replacementOffset, [In] uint replacementCount)
     {
         uint size = StringLength(self);
         uint replacementSize = StringLength(replacement);
@@ -377,10 +377,10 @@ internal unsafe partial class Module
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static extern bool StringIsEmpty(dl* self);
+    internal static extern bool StringIsEmpty(WideString* self);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static void StringResize(dl* self, [In] uint length, [In] ushort fill, dl.BufferStrategy strategy)
+    internal static void StringResize(WideString* self, [In] uint length, [In] ushort fill, WideString.BufferStrategy strategy)
     {
         uint size = StringLength(self);
         uint capacity = (uint)(*((int*)self + 2));
@@ -388,7 +388,7 @@ internal unsafe partial class Module
         {
             // Exact takes just the room asked for; Grow at least doubles the capacity.
             uint newCapacity = length;
-            if (dl.BufferStrategy.Grow == strategy && capacity * 2 > length)
+            if (WideString.BufferStrategy.Grow == strategy && capacity * 2 > length)
             {
                 newCapacity = capacity * 2;
             }
@@ -937,7 +937,7 @@ internal unsafe partial class Module
 
     internal static void DestroyXmlParam(XmlParam* self)
     {
-        StringDestruct((dl*)self);
+        StringDestruct((WideString*)self);
     }
 
     /// <summary>
@@ -1249,13 +1249,13 @@ internal unsafe partial class Module
 
     internal static void DestroyImplicitChannel(ImplicitChannel* self)
     {
-        StringDestruct((dl*)self);
+        StringDestruct((WideString*)self);
     }
 
     internal static void DestroyChannelEntry(du* self)
     {
         ImplicitChannel* channel = (ImplicitChannel*)((int)self + 8);
-        StringDestruct((dl*)channel);
+        StringDestruct((WideString*)channel);
     }
 
     /// <summary>
@@ -1526,7 +1526,7 @@ internal unsafe partial class Module
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool CompareKeys(eo* self, dl* _Left, dl* _Right)
+    internal static bool CompareKeys(eo* self, WideString* _Left, WideString* _Right)
     {
         return StringLess(_Left, _Right);
     }
@@ -1880,7 +1880,7 @@ internal unsafe partial class Module
                 node = (ey*)*(int*)node;
                 // The node's key string at offset 16 has to be destroyed before the 28-byte node
                 // is freed, or its heap buffer would be lost.
-                StringDestruct((dl*)((int)_Rootnode + 16));
+                StringDestruct((WideString*)((int)_Rootnode + 16));
                 Deallocate(_Rootnode, 1u, 28u);
                 _Rootnode = node;
             }
@@ -1936,7 +1936,7 @@ internal unsafe partial class Module
                 node = (em*)*(int*)node;
                 ee* entry = (ee*)((int)_Rootnode + 16);
                 ImplicitChannel* channel = (ImplicitChannel*)((int)entry + 8);
-                StringDestruct((dl*)channel);
+                StringDestruct((WideString*)channel);
                 Deallocate(_Rootnode, 1u, 64u);
                 _Rootnode = node;
             }
@@ -1995,12 +1995,12 @@ internal unsafe partial class Module
     /// length passed is -1. The string is sized for it, filled, and then cut back by one so the
     /// null is not part of the length.
     /// </summary>
-    internal static void MultiByteToString([In] dl* target, [In, Out] sbyte* src, [In] uint codepage)
+    internal static void MultiByteToString([In] WideString* target, [In, Out] sbyte* src, [In] uint codepage)
     {
         uint size = (uint)MultiByteToWideChar(codepage, 0, src, -1, null, 0);
-        StringResize(target, size, 0, dl.BufferStrategy.Exact);
+        StringResize(target, size, 0, WideString.BufferStrategy.Exact);
         MultiByteToWideChar(codepage, 0, src, -1, StringGetBuffer(target, 0U), (int)size);
-        StringResize(target, size - 1, 0, dl.BufferStrategy.Exact);
+        StringResize(target, size - 1, 0, WideString.BufferStrategy.Exact);
     }
 
     internal static fc* Insert(ef* self, fc* result, du* key)
@@ -2022,7 +2022,7 @@ internal unsafe partial class Module
         return result;
     }
 
-    internal static fi* InitStringRef(fi* self, dl* value)
+    internal static fi* InitStringRef(fi* self, WideString* value)
     {
         *(int*)self = (int)value;
         return self;
@@ -2046,7 +2046,7 @@ internal unsafe partial class Module
     {
         ee* entry = (ee*)((int)_Newnode + 16);
         ImplicitChannel* channel = (ImplicitChannel*)((int)entry + 8);
-        StringDestruct((dl*)channel);
+        StringDestruct((WideString*)channel);
         Deallocate(_Newnode, 1u, 64u);
     }
 
@@ -2055,7 +2055,7 @@ internal unsafe partial class Module
     /// text, so a replacement that contains the search text is not replaced again. An empty
     /// searchString changes nothing.
     /// </summary>
-    internal static void ReplaceAll([In] dl* str, [In] dl* searchString, [In] dl* replaceString)
+    internal static void ReplaceAll([In] WideString* str, [In] WideString* searchString, [In] WideString* replaceString)
     {
         uint position;
         uint searchStringLength = StringLength(searchString);

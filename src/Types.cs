@@ -178,7 +178,7 @@ namespace ni.util.str
     /// length, int 2 the capacity in characters.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct dl
+    internal struct WideString
     {
         internal enum BufferStrategy
         {
@@ -191,7 +191,7 @@ namespace ni.util.str
 namespace ni.dsc
 {
     /// <summary>
-    /// Begins with its name, a dl.
+    /// Begins with its name, a WideString.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 12)]
     internal struct XmlParam
@@ -199,7 +199,7 @@ namespace ni.dsc
     }
 
     /// <summary>
-    /// Begins with a dl; it fills the 40 bytes after the 8-byte key of a 64-byte map node.
+    /// Begins with a WideString; it fills the 40 bytes after the 8-byte key of a 64-byte map node.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 40)]
     internal struct ImplicitChannel
@@ -306,7 +306,7 @@ namespace e
     }
 
     /// <summary>
-    /// A map value: an 8-byte key and a dl at +8.
+    /// A map value: an 8-byte key and a WideString at +8.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 20)]
     internal struct eb

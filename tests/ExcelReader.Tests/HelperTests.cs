@@ -12,15 +12,15 @@ using Xunit;
 /// </summary>
 public unsafe class HelperTests
 {
-    private static dl* NewString(string text)
+    private static WideString* NewString(string text)
     {
         fixed (char* chars = text)
         {
-            return Module.StringConstruct((dl*)Module.@new(12U), (ushort*)chars);
+            return Module.StringConstruct((WideString*)Module.@new(12U), (ushort*)chars);
         }
     }
 
-    private static string TextOf(dl* text)
+    private static string TextOf(WideString* text)
     {
         return new string((char*)Module.StringCStr(text), 0, (int)Module.StringLength(text));
     }
@@ -28,10 +28,10 @@ public unsafe class HelperTests
     [Fact]
     public void ReplaceAllDoesNotReplaceTheReplacementAndIgnoresAnEmptySearch()
     {
-        dl* text = NewString("a-b--c");
-        dl* search = NewString("-");
-        dl* replacement = NewString("<->");
-        dl* empty = NewString("");
+        WideString* text = NewString("a-b--c");
+        WideString* search = NewString("-");
+        WideString* replacement = NewString("<->");
+        WideString* empty = NewString("");
         Module.ReplaceAll(text, search, replacement);
         Assert.Equal("a<->b<-><->c", TextOf(text));
         Module.ReplaceAll(text, empty, replacement);
@@ -43,7 +43,7 @@ public unsafe class HelperTests
     public void MultiByteToStringDecodesUtf8()
     {
         byte[] bytes = Encoding.UTF8.GetBytes("Grüße €\0");
-        dl* text = NewString("");
+        WideString* text = NewString("");
         fixed (byte* source = bytes)
         {
             Module.MultiByteToString(text, (sbyte*)source, 65001U);
@@ -188,12 +188,12 @@ public unsafe class HelperTests
             *(long*)entry = key;
             fixed (char* name = "channel " + key)
             {
-                Module.StringConstruct((dl*)(entry + 2), (ushort*)name);
+                Module.StringConstruct((WideString*)(entry + 2), (ushort*)name);
             }
             long result = 0;
             Module.Insert((ef*)tree, (fc*)&result, (du*)entry);
             inserted.Add(0 != *((byte*)&result + 4));
-            Module.StringDestruct((dl*)(entry + 2));
+            Module.StringDestruct((WideString*)(entry + 2));
         }
         Assert.Equal(new[] { true, true, true, true, true, false, true, true }, inserted);
         Assert.Equal(7, tree[1]);
