@@ -23,7 +23,7 @@ internal unsafe partial class Module
         ExcelFileC* self = (ExcelFileC*)@new(12U);
         *(int*)self = 0;
         *((int*)self + 1) = (int)((IntPtr)GCHandle.Alloc(null)).ToPointer();
-        SetExcelFile((al*)((int)self + 4), file);
+        SetExcelFile((ExcelFileHandle*)((int)self + 4), file);
         *((int*)self + 2) = 1;
         return self;
     }
@@ -34,7 +34,7 @@ internal unsafe partial class Module
         int refCount = *((int*)self + 2);
         if (refCount <= 0)
         {
-            FreeExcelFile((al*)((int)self + 4));
+            FreeExcelFile((ExcelFileHandle*)((int)self + 4));
             delete((void*)self, 12U);
             return 0;
         }
@@ -65,8 +65,8 @@ internal unsafe partial class Module
         int refCount = *((int*)self + 3);
         if (refCount <= 0)
         {
-            FreeCellRange((fl*)((int)self + 8));
-            FreeExcelWorksheet((fm*)((int)self + 4));
+            FreeCellRange((CellRangeHandle*)((int)self + 8));
+            FreeExcelWorksheet((ExcelWorksheetHandle*)((int)self + 4));
             delete((void*)self, 36U);
             return 0;
         }
@@ -93,7 +93,7 @@ internal unsafe partial class Module
 
     internal static void Save(ExcelFileWriteC* self, ushort* fullpath)
     {
-        GetExcelFile((al*)((int)self + 20)).Save(ToManagedString(fullpath));
+        GetExcelFile((ExcelFileHandle*)((int)self + 20)).Save(ToManagedString(fullpath));
     }
 
     /// <summary>

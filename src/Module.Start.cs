@@ -77,7 +77,7 @@ internal unsafe partial class Module
     {
         IsDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
 
-        SetErrorMessage((fn*)self, "The C++ module failed to load during vtable initialization.\n");
+        SetErrorMessage((ErrorMessageHandle*)self, "The C++ module failed to load during vtable initialization.\n");
         VtablesProgress = Progress.Started;
         foreach (IntPtr initializer in VtableInitializers)
         {
@@ -91,7 +91,7 @@ internal unsafe partial class Module
             InitializeDefaultAppDomain(self);
         }
 
-        SetErrorMessage((fn*)self, "The C++ module failed to load during native initialization.\n");
+        SetErrorMessage((ErrorMessageHandle*)self, "The C++ module failed to load during native initialization.\n");
         NativeProgress = Progress.Started;
         NativeInitialized = true;
         if (!__scrt_is_safe_for_managed_code() || __scrt_native_startup_state.initializing == __scrt_current_native_startup_state)
@@ -110,7 +110,7 @@ internal unsafe partial class Module
         }
         NativeProgress = Progress.Completed;
 
-        SetErrorMessage((fn*)self, "The C++ module failed to load during process initialization.\n");
+        SetErrorMessage((ErrorMessageHandle*)self, "The C++ module failed to load during process initialization.\n");
         PerProcessProgress = Progress.Started;
         _initatexit_m();
         AtlComModule = AtlComModuleConstruct((CAtlComModule*)@new((uint)sizeof(CAtlComModule)));
@@ -118,7 +118,7 @@ internal unsafe partial class Module
         ProcessInitialized = true;
         PerProcessProgress = Progress.Completed;
 
-        SetErrorMessage((fn*)self, "The C++ module failed to load during appdomain initialization.\n");
+        SetErrorMessage((ErrorMessageHandle*)self, "The C++ module failed to load during appdomain initialization.\n");
         PerAppDomainProgress = Progress.Started;
         _initatexit_app_domain();
         PerAppDomainProgress = Progress.Completed;

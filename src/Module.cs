@@ -717,7 +717,7 @@ internal unsafe partial class Module
     internal static uint GetWorksheetsCount(ExcelFileC* self)
     {
         uint result = 0;
-        IEnumerator<ExcelWorksheet> enumerator = GetExcelFile((al*)((int)self + 4)).Worksheets.GetEnumerator();
+        IEnumerator<ExcelWorksheet> enumerator = GetExcelFile((ExcelFileHandle*)((int)self + 4)).Worksheets.GetEnumerator();
         try
         {
             while (enumerator.MoveNext())
@@ -745,10 +745,10 @@ internal unsafe partial class Module
         uint index;
         uint readableWorksheetIndex = 0;
         for (index = 0;
-            index < (uint)GetExcelFile((al*)((int)self + 4)).Worksheets.Count;
+            index < (uint)GetExcelFile((ExcelFileHandle*)((int)self + 4)).Worksheets.Count;
             index += 1)
         {
-            ExcelWorksheet worksheet = GetExcelFile((al*)((int)self + 4)).Worksheets[(int)index];
+            ExcelWorksheet worksheet = GetExcelFile((ExcelFileHandle*)((int)self + 4)).Worksheets[(int)index];
             if (IsWorksheet(worksheet))
             {
                 if (readableWorksheetIndex == worksheetIndex)
@@ -790,7 +790,7 @@ internal unsafe partial class Module
         string worksheetName = ToManagedString(name);
         uint index = 0;
         bool found = false;
-        IEnumerator<ExcelWorksheet> enumerator = GetExcelFile((al*)((int)self + 4)).Worksheets.GetEnumerator();
+        IEnumerator<ExcelWorksheet> enumerator = GetExcelFile((ExcelFileHandle*)((int)self + 4)).Worksheets.GetEnumerator();
 
         try
         {
@@ -851,7 +851,7 @@ internal unsafe partial class Module
     }
 
     [SecuritySafeCritical]
-    internal static ExcelFile GetExcelFile([In] al* self)
+    internal static ExcelFile GetExcelFile([In] ExcelFileHandle* self)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -860,7 +860,7 @@ internal unsafe partial class Module
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void FreeExcelFile([In] al* self)
+    internal static void FreeExcelFile([In] ExcelFileHandle* self)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -1266,7 +1266,7 @@ internal unsafe partial class Module
     /// </summary>
     internal static ExcelCell SetCell(ExcelFileWriteC* self, uint row, uint col, object value, [In, MarshalAs(UnmanagedType.U1)] bool bold, [In, MarshalAs(UnmanagedType.U1)] bool italic)
     {
-        GemBox.Spreadsheet.ExcelWorksheet worksheet = GetExcelFile((al*)((int)self + 20)).Worksheets.ActiveWorksheet;
+        GemBox.Spreadsheet.ExcelWorksheet worksheet = GetExcelFile((ExcelFileHandle*)((int)self + 20)).Worksheets.ActiveWorksheet;
         GemBox.Spreadsheet.ExcelCell cell = null;
         int fileType = *((int*)self + 4);
         uint maxRow;
@@ -1361,7 +1361,7 @@ internal unsafe partial class Module
         int refCount = *((int*)self + 1);
         if (refCount <= 0)
         {
-            FreeExcelFile((al*)((int)self + 20));
+            FreeExcelFile((ExcelFileHandle*)((int)self + 20));
             delete((void*)self, 24U);
             return 0;
         }
@@ -1403,7 +1403,7 @@ internal unsafe partial class Module
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static al* SetExcelFile([In] al* self, ExcelFile t)
+    internal static ExcelFileHandle* SetExcelFile([In] ExcelFileHandle* self, ExcelFile t)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -2113,7 +2113,7 @@ internal unsafe partial class Module
         object obj;
         GemBox.Spreadsheet.ExcelCell mycells;
 
-        mycells = GetExcelWorksheet((fm*)((int)self + 4)).Cells[row, column];
+        mycells = GetExcelWorksheet((ExcelWorksheetHandle*)((int)self + 4)).Cells[row, column];
 
         if (null == mycells)
         {
@@ -2264,19 +2264,19 @@ internal unsafe partial class Module
     /// </summary>
     internal static GemBox.Spreadsheet.CellRange GetUsedRange(ExcelWorksheetC* self)
     {
-        if (null != GetCellRange((fl*)((int)self + 8)))
+        if (null != GetCellRange((CellRangeHandle*)((int)self + 8)))
         {
-            return GetCellRange((fl*)((int)self + 8));
+            return GetCellRange((CellRangeHandle*)((int)self + 8));
         }
 
-        CellRange usedCells = GetExcelWorksheet((fm*)((int)self + 4)).GetUsedCellRange(true);
+        CellRange usedCells = GetExcelWorksheet((ExcelWorksheetHandle*)((int)self + 4)).GetUsedCellRange(true);
 
         if (null == usedCells)
         {
             return null;
         }
 
-        GemBox.Spreadsheet.ExcelRowCollection rows = GetExcelWorksheet((fm*)((int)self + 4)).Rows;
+        GemBox.Spreadsheet.ExcelRowCollection rows = GetExcelWorksheet((ExcelWorksheetHandle*)((int)self + 4)).Rows;
 
         int firstRow = -1;
         int firstColumn = -1;
@@ -2327,7 +2327,7 @@ internal unsafe partial class Module
             }
         }
 
-        int lastRowCandidate = GetExcelWorksheet((fm*)((int)self + 4)).Rows.Count - 1;
+        int lastRowCandidate = GetExcelWorksheet((ExcelWorksheetHandle*)((int)self + 4)).Rows.Count - 1;
         if (lastRowCandidate >= firstRow)
         {
             while (-1 == lastRow)
@@ -2375,12 +2375,12 @@ internal unsafe partial class Module
             }
         }
 
-        SetCellRange((fl*)((int)self + 8), GetExcelWorksheet((fm*)((int)self + 4)).Cells.GetSubrangeAbsolute(firstRow, firstColumn, lastRow, lastColumn));
-        return GetCellRange((fl*)((int)self + 8));
+        SetCellRange((CellRangeHandle*)((int)self + 8), GetExcelWorksheet((ExcelWorksheetHandle*)((int)self + 4)).Cells.GetSubrangeAbsolute(firstRow, firstColumn, lastRow, lastColumn));
+        return GetCellRange((CellRangeHandle*)((int)self + 8));
     }
 
     [SecuritySafeCritical]
-    internal static CellRange GetCellRange([In] fl* self)
+    internal static CellRange GetCellRange([In] CellRangeHandle* self)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -2389,7 +2389,7 @@ internal unsafe partial class Module
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static fl* SetCellRange([In] fl* self, GemBox.Spreadsheet.CellRange t)
+    internal static CellRangeHandle* SetCellRange([In] CellRangeHandle* self, GemBox.Spreadsheet.CellRange t)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -2399,7 +2399,7 @@ internal unsafe partial class Module
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void FreeCellRange(fl* self)
+    internal static void FreeCellRange(CellRangeHandle* self)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -2408,7 +2408,7 @@ internal unsafe partial class Module
     }
 
     [SecuritySafeCritical]
-    internal static ExcelWorksheet GetExcelWorksheet(fm* self)
+    internal static ExcelWorksheet GetExcelWorksheet(ExcelWorksheetHandle* self)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -2417,7 +2417,7 @@ internal unsafe partial class Module
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void FreeExcelWorksheet(fm* self)
+    internal static void FreeExcelWorksheet(ExcelWorksheetHandle* self)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -2556,7 +2556,7 @@ internal unsafe partial class Module
     [SecuritySafeCritical]
     internal static void InitializeDefaultAppDomain(LanguageSupport* self)
     {
-        SetErrorMessage((fn*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetErrorMessage((ErrorMessageHandle*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeInDefaultDomain();
     }
 
@@ -2564,7 +2564,7 @@ internal unsafe partial class Module
     [DebuggerStepThrough]
     internal static void InitializeUninitializer(LanguageSupport* self)
     {
-        SetErrorMessage((fn*)self, "The C++ module failed to load during registration for the unload events.\n");
+        SetErrorMessage((ErrorMessageHandle*)self, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
     }
 
@@ -2641,14 +2641,14 @@ internal unsafe partial class Module
     [SecurityCritical]
     internal static LanguageSupport* ConstructLanguageSupport(LanguageSupport* self)
     {
-        AllocErrorMessage((fn*)self);
+        AllocErrorMessage((ErrorMessageHandle*)self);
         return self;
     }
 
     [SecurityCritical]
     internal static void DestructLanguageSupport(LanguageSupport* self)
     {
-        FreeErrorMessage((fn*)self);
+        FreeErrorMessage((ErrorMessageHandle*)self);
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -2662,7 +2662,7 @@ internal unsafe partial class Module
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetErrorMessage((fn*)self, "The C++ module failed to load.\n");
+            SetErrorMessage((ErrorMessageHandle*)self, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -2682,7 +2682,7 @@ internal unsafe partial class Module
             }
             // Rethrows a failure as a module load error that carries the message of the stage that
             // failed. SetErrorMessage updates that message before each stage.
-            ThrowModuleLoadException(GetErrorMessage((fn*)self), ex);
+            ThrowModuleLoadException(GetErrorMessage((ErrorMessageHandle*)self), ex);
         }
         catch
         {
@@ -2690,12 +2690,12 @@ internal unsafe partial class Module
             {
                 Cleanup(self, null);
             }
-            ThrowModuleLoadException(GetErrorMessage((fn*)self), null);
+            ThrowModuleLoadException(GetErrorMessage((ErrorMessageHandle*)self), null);
         }
     }
 
     [SecuritySafeCritical]
-    internal static string GetErrorMessage(fn* self)
+    internal static string GetErrorMessage(ErrorMessageHandle* self)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -2704,7 +2704,7 @@ internal unsafe partial class Module
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static fn* SetErrorMessage([In] fn* self, [In] string t)
+    internal static ErrorMessageHandle* SetErrorMessage([In] ErrorMessageHandle* self, [In] string t)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -2714,7 +2714,7 @@ internal unsafe partial class Module
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void FreeErrorMessage([In] fn* self)
+    internal static void FreeErrorMessage([In] ErrorMessageHandle* self)
     {
         IntPtr ptr = new((void*)*((int*)self));
         var handle = (GCHandle)ptr;
@@ -2724,7 +2724,7 @@ internal unsafe partial class Module
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal static fn* AllocErrorMessage([In, Out] fn* self)
+    internal static ErrorMessageHandle* AllocErrorMessage([In, Out] ErrorMessageHandle* self)
     {
         // The handle starts out empty. SetErrorMessage fills it in later, and FreeErrorMessage
         // must release it.

@@ -52,7 +52,7 @@ internal struct _EXCEPTION_POINTERS
 }
 
 /// <summary>
-/// The C++/CLI module start. Int 0 is the GCHandle of the error message (fn).
+/// The C++/CLI module start. Int 0 is the GCHandle of the error message.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct LanguageSupport
@@ -271,22 +271,21 @@ namespace ni.usi.easyImpl.ExcelReader
 namespace e
 {
     /// <summary>
-    /// Int 0 is a GCHandle; al holds an ExcelFile, fl a CellRange, fm an ExcelWorksheet, fn a
-    /// string.
+    /// Int 0 is a GCHandle of the object the name gives; the error message's is a string.
     /// </summary>
-    internal struct al
+    internal struct ExcelFileHandle
     {
     }
 
-    internal struct fl
+    internal struct CellRangeHandle
     {
     }
 
-    internal struct fm
+    internal struct ExcelWorksheetHandle
     {
     }
 
-    internal struct fn
+    internal struct ErrorMessageHandle
     {
     }
 

@@ -59,7 +59,7 @@ internal static unsafe class Program
             {
                 for (int column = firstColumn; column <= lastColumn; column++)
                 {
-                    object value = Module.GetExcelWorksheet((fm*)((int)worksheet + 4)).Cells[row, column].Value;
+                    object value = Module.GetExcelWorksheet((ExcelWorksheetHandle*)((int)worksheet + 4)).Cells[row, column].Value;
                     Module.SetCell(writer, (uint)row, (uint)column, value, false, false);
                 }
             }

@@ -35,7 +35,7 @@ public unsafe class SpreadsheetTests
 
     private static ExcelWorksheet SheetOf(ExcelWorksheetC* worksheet)
     {
-        return Module.GetExcelWorksheet((fm*)((int)worksheet + 4));
+        return Module.GetExcelWorksheet((ExcelWorksheetHandle*)((int)worksheet + 4));
     }
 
     [Fact]
@@ -198,7 +198,7 @@ public unsafe class SpreadsheetTests
     public void SetCellKeepsInsideTheLimitsOfTheFileType()
     {
         ExcelFileWriteC* xls = Module.CreateExcelFileWrite(enumSpreadsheetType.Xls);
-        ExcelWorksheet sheet = Module.GetExcelFile((al*)((int)xls + 20)).Worksheets.ActiveWorksheet;
+        ExcelWorksheet sheet = Module.GetExcelFile((ExcelFileHandle*)((int)xls + 20)).Worksheets.ActiveWorksheet;
         Assert.NotNull(Module.SetCell(xls, 65535, 255, 1.0, false, false));
         Assert.Null(Module.SetCell(xls, 65536, 0, 1.0, false, false));
         Assert.Null(Module.SetCell(xls, 0, 256, 1.0, false, false));
