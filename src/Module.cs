@@ -845,7 +845,7 @@ internal unsafe partial class Module
         *column = col;
     }
 
-    internal static void FreeBuffer(msclr.interop.details.ak* self)
+    internal static void FreeBuffer(msclr.interop.details.char_buffer* self)
     {
         DeleteArray((void*)*((int*)self));
     }
@@ -1476,7 +1476,7 @@ internal unsafe partial class Module
         return self;
     }
 
-    internal static void DestroyAllocator(am* self)
+    internal static void DestroyAllocator(allocator* self)
     {
     }
 
@@ -1521,7 +1521,7 @@ internal unsafe partial class Module
         return self;
     }
 
-    internal static void DestroyStorage(an._Bxty* self)
+    internal static void DestroyStorage(_String_val._Bxty* self)
     {
     }
 

@@ -159,6 +159,20 @@ namespace std
     internal struct wstring
     {
     }
+
+    internal struct allocator
+    {
+    }
+
+    /// <summary>
+    /// std::wstring's storage; _Bxty holds the inline characters or the buffer's address.
+    /// </summary>
+    internal struct _String_val
+    {
+        internal struct _Bxty
+        {
+        }
+    }
 }
 
 namespace msclr.interop.details
@@ -166,7 +180,7 @@ namespace msclr.interop.details
     /// <summary>
     /// Int 0 is a buffer freed with DeleteArray.
     /// </summary>
-    internal struct ak
+    internal struct char_buffer
     {
     }
 }
@@ -287,17 +301,6 @@ namespace e
 
     internal struct ErrorMessageHandle
     {
-    }
-
-    internal struct am
-    {
-    }
-
-    internal struct an
-    {
-        internal struct _Bxty
-        {
-        }
     }
 
     internal struct bs
