@@ -648,8 +648,7 @@ internal unsafe partial class Module
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsWorksheet(ExcelWorksheet worksheet)
     {
-        bool flag = SheetType.Worksheet == worksheet.Type;
-        return flag;
+        return SheetType.Worksheet == worksheet.Type;
     }
 
     /// <summary>
@@ -659,20 +658,18 @@ internal unsafe partial class Module
     internal static enumSpreadsheetType GetSpreadsheetType(ushort* fullpath)
     {
         string ext;
-        string dir = ToManagedString(fullpath);
-        int pos = dir.LastIndexOf(".");
+        string path = ToManagedString(fullpath);
+        int pos = path.LastIndexOf(".");
         if (-1 == pos)
         {
-            enumSpreadsheetType result = enumSpreadsheetType.Unknown;
-            return result;
+            return enumSpreadsheetType.Unknown;
         }
         else
         {
-            ext = dir.Substring(pos);
+            ext = path.Substring(pos);
             if (0 == string.Compare(".xls", ext, true))
             {
-                enumSpreadsheetType result = enumSpreadsheetType.Xls;
-                return result;
+                return enumSpreadsheetType.Xls;
             }
             else if (0 != string.Compare(".xlsx", ext, true) && 0 != string.Compare(".xlsm", ext, true))
             {
@@ -685,8 +682,7 @@ internal unsafe partial class Module
             }
             else
             {
-                enumSpreadsheetType result = enumSpreadsheetType.Xlsx;
-                return result;
+                return enumSpreadsheetType.Xlsx;
             }
         }
     }
@@ -1323,17 +1319,17 @@ internal unsafe partial class Module
                 cell.Value = value;
                 if (bold)
                 {
-                    (cell).Style.Font.Weight = 700;
+                    cell.Style.Font.Weight = 700;
                 }
                 if (italic)
                 {
-                    (cell).Style.Font.Italic = true;
+                    cell.Style.Font.Italic = true;
                 }
                 // String values get the text number format "@". Without it, text that looks like a
                 // number or a date could be shown as one when the file is reopened.
                 if (null != value && typeof(string) == value.GetType())
                 {
-                    (cell).Style.NumberFormat = "@";
+                    cell.Style.NumberFormat = "@";
                 }
             }
         }
@@ -2467,8 +2463,7 @@ internal unsafe partial class Module
     [SecuritySafeCritical]
     internal static Guid FromGUID(_GUID* guid)
     {
-        var managedGuid = new Guid(*(uint*)guid, *(ushort*)((int)guid + 4), *(ushort*)((int)guid + 6), *(byte*)((int)guid + 8), *(byte*)((int)guid + 9), *(byte*)((int)guid + 10), *(byte*)((int)guid + 11), *(byte*)((int)guid + 12), *(byte*)((int)guid + 13), *(byte*)((int)guid + 14), *(byte*)((int)guid + 15));
-        return managedGuid;
+        return new Guid(*(uint*)guid, *(ushort*)((int)guid + 4), *(ushort*)((int)guid + 6), *(byte*)((int)guid + 8), *(byte*)((int)guid + 9), *(byte*)((int)guid + 10), *(byte*)((int)guid + 11), *(byte*)((int)guid + 12), *(byte*)((int)guid + 13), *(byte*)((int)guid + 14), *(byte*)((int)guid + 15));
     }
 
     /// <summary>
@@ -2477,16 +2472,7 @@ internal unsafe partial class Module
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool __scrt_is_safe_for_managed_code()
     {
-        int num;
-        if (__scrt_native_dllmain_reason > 1)
-        {
-            num = 1;
-        }
-        else
-        {
-            num = 0;
-        }
-        return 0 != num;
+        return __scrt_native_dllmain_reason > 1;
     }
 
     [SecuritySafeCritical]
@@ -2500,16 +2486,7 @@ internal unsafe partial class Module
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        bool flag;
-        if (HasVtableInitializers() && !VtablesInitialized || HasNativeInitializers() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
-        {
-            flag = true;
-        }
-        else
-        {
-            flag = false;
-        }
-        return flag;
+        return HasVtableInitializers() && !VtablesInitialized || HasNativeInitializers() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
